@@ -179,18 +179,18 @@ namespace NinjaTrader.NinjaScript.Indicators.GalveVan
                 double notNormalizedPriceLevel = Close[0];
                 double priceLevel = NormalizePriceLevel(notNormalizedPriceLevel);
 
+                // Reset processedBarVolume on first tick of the bar
+                if (IsFirstTickOfBar)
+                {
+                    processedBarVolume = 0;
+                }
+
                 //Realtime detection of very first and very last price of a bar is incorrect
                 if (!firstTickReceived)
                 {
                     firstTickReceived = true;
                     processedBarVolume += tickVolume;
                     distributeVolume(Volume[0], Low[0], High[0]);
-                }
-
-                // Reset processedBarVolume on first tick of the bar
-                if (IsFirstTickOfBar)
-                {
-                    processedBarVolume = 0;
                 }
 
                 // Adjust volume by subtracting already processed volume
