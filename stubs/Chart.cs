@@ -14,7 +14,7 @@ namespace NinjaTrader.Gui.Chart
 {
     public class ChartPanel
     {
-        public int X { get; internal set; }
+        public int X { get; }
         public int W { get; internal set; }
     }
 
