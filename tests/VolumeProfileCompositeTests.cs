@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Windows.Media;
 using System.Xml.Serialization;
 using NinjaTrader.Gui.Chart;
@@ -95,6 +96,13 @@ public class VolumeProfileCompositeTests
         Assert.Equal(new[] { 100.25, 100.5, 100.75 }, inArea.Select(bar => Price(chart, bar.Rectangle.Y)).OrderBy(p => p));
         Assert.All(inArea, bar => Assert.Equal(0.8f, bar.Color.Alpha));
         Assert.All(chart.RenderTarget.Rectangles.Except(inArea), bar => Assert.Equal((true, 0.5f), (Is(bar.Color, Brushes.DodgerBlue), bar.Color.Alpha)));
+
+        // The chart is drawn again and again while trades come in at new prices.
+        var live = Run(Chart(10), trades: new[] { 1, 100.25, 1.0 });
+        var trading = Task.Run(() => { for (int i = 2; i < 3000; i++) live.Trade(1, 100 + 0.25 * i, 1); });
+        while (!trading.IsCompleted)
+            live.Render(500, 400);
+        trading.Wait();
     }
 
     [Fact]

@@ -547,6 +547,7 @@ namespace NinjaTrader.NinjaScript.Indicators.GalveVan
             double minValueAreaPrice = double.NaN, maxValueAreaPrice = double.NaN;
             if (EnableValueArea)
             {
+                lock (volumeAtPriceLock)
                 CalculateValueAreaLimits(out minValueAreaPrice, out maxValueAreaPrice);
             }
 
