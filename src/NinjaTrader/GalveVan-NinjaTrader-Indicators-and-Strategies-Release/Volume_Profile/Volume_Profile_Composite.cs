@@ -548,7 +548,7 @@ namespace NinjaTrader.NinjaScript.Indicators.GalveVan
             if (EnableValueArea)
             {
                 lock (volumeAtPriceLock)
-                CalculateValueAreaLimits(out minValueAreaPrice, out maxValueAreaPrice);
+                    CalculateValueAreaLimits(out minValueAreaPrice, out maxValueAreaPrice);
             }
 
             lock (volumeAtPriceLock)
